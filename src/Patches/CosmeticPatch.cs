@@ -19,9 +19,8 @@ namespace CosmeticResync.Patches
             }
 
             int skinIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Skin", STEAMSTATTYPE.CHARACTER_SKIN, customisation.skins);
-            // Index 0 counts as "nothing found", the same as -1, so a saved first option is
-            // randomised rather than restored.
-            if (skinIndex > 0)
+            // -1 means "nothing found"; index 0 is a real option and is restored.
+            if (skinIndex >= 0)
             {
                 CharacterCustomization.SetCharacterSkinColor(skinIndex);
             }
@@ -31,7 +30,7 @@ namespace CosmeticResync.Patches
             }
 
             int eyeIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Eyes", STEAMSTATTYPE.EYES, customisation.eyes);
-            if (eyeIndex > 0)
+            if (eyeIndex >= 0)
             {
                 CharacterCustomization.SetCharacterEyes(eyeIndex);
             }
@@ -41,7 +40,7 @@ namespace CosmeticResync.Patches
             }
 
             int mouthIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Mouth", STEAMSTATTYPE.MOUTH, customisation.mouths);
-            if (mouthIndex > 0)
+            if (mouthIndex >= 0)
             {
                 CharacterCustomization.SetCharacterMouth(mouthIndex);
             }
@@ -51,7 +50,7 @@ namespace CosmeticResync.Patches
             }
 
             int accessoryIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Accessory", STEAMSTATTYPE.ACCESSORY, customisation.accessories);
-            if (accessoryIndex > 0)
+            if (accessoryIndex >= 0)
             {
                 CharacterCustomization.SetCharacterAccessory(accessoryIndex);
             }
@@ -61,7 +60,7 @@ namespace CosmeticResync.Patches
             }
 
             int outfitIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Outfit", STEAMSTATTYPE.OUTFIT, customisation.fits);
-            if (outfitIndex > 0)
+            if (outfitIndex >= 0)
             {
                 CharacterCustomization.SetCharacterOutfit(outfitIndex);
             }
@@ -71,7 +70,7 @@ namespace CosmeticResync.Patches
             }
 
             int hatIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Hat", STEAMSTATTYPE.HAT, customisation.hats);
-            if (hatIndex > 0)
+            if (hatIndex >= 0)
             {
                 CharacterCustomization.SetCharacterHat(hatIndex);
             }
@@ -81,7 +80,7 @@ namespace CosmeticResync.Patches
             }
 
             int sashIndex = GetCosmeticFromPrefsOrSteam("CosmeticResync_Sash", STEAMSTATTYPE.SASH, customisation.sashes);
-            if (sashIndex > 0)
+            if (sashIndex >= 0)
             {
                 CharacterCustomization.SetCharacterSash(sashIndex);
             }
@@ -222,7 +221,7 @@ namespace CosmeticResync.Patches
             {
                 // Steam stats hold raw indices, so an index past the current list (e.g. 12 with 10
                 // options) is discarded. Negative values are passed through and treated as "not
-                // found" by the caller's > 0 test.
+                // found" by the caller's >= 0 test.
                 if (cosmeticIndex >= options.Length)
                 {
                     cosmeticIndex = -1;
