@@ -34,8 +34,7 @@ namespace CosmeticResync
             // reflection because their target type exists only when that add-on is installed.
             harmony.PatchAll(Assembly.GetExecutingAssembly());
 
-            var hasMultiCosmetic = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.github.Spider-XD-Gaming.Multi-Cosmetic", out var multiCosmeticInfo);
-            if (hasMultiCosmetic)
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.github.Spider-XD-Gaming.Multi-Cosmetic", out var multiCosmeticInfo))
             {
                 Patches.MultiCosmeticPatch.MultiCosmetic = multiCosmeticInfo.Instance;
                 // Both companion methods are patched only after the currentData field resolves as
