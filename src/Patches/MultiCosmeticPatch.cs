@@ -151,7 +151,7 @@ namespace CosmeticResync.Patches
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(PassportManager), "Awake")]
-        internal static void Awake(PassportManager __instance)
+        internal static void PostfixPassportManagerAwake(PassportManager __instance)
         {
             var customisation = __instance.GetComponent<Customization>();
             if (customisation)
